@@ -103,6 +103,13 @@ namespace EvbeRio {
 		}
 	}
 
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
+	internal struct TokPriv1Luid {
+		public int Count;
+		public long Luid;
+		public int Attr;
+	}
+
 	internal class AdminServant {
 		[DllImport("kernel32.dll", ExactSpelling = true)]
 		internal static extern IntPtr GetCurrentProcess();

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
-using talvitec_ext;
-
 namespace teltelor
 {
     /// <summary>
