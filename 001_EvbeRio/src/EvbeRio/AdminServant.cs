@@ -674,7 +674,7 @@ namespace EvbeRio {
 				throw new ArgumentException("'" + mFile + "' is not a valid file path.", "mFile");
 			sigProcess = new System.Diagnostics.Process();
 			sigProcess.StartInfo.UseShellExecute = false;
-			sigProcess.StartInfo.FileName = "\"" + this.mGPGExe + "\"";
+			sigProcess.StartInfo.FileName = this.mGPGExe;
 			sigCommand = this.mGPGFirstArgs + " \"" + mFile + this.mSignatureExt + "\" \"" + mFile + "\"";
 			sigProcess.StartInfo.Arguments = sigCommand;
 			sigProcess.StartInfo.RedirectStandardError = true;
@@ -716,7 +716,7 @@ namespace EvbeRio {
 			this.mEventLog.Add("Run update - '" + aFile + " " + this.mUpdateArgs + "'.");
 			upFile = new Process();
 			upFile.EnableRaisingEvents = false;
-			upFile.StartInfo.FileName = "\"" + aFile + "\"";
+			upFile.StartInfo.FileName = aFile;
 			upFile.StartInfo.Arguments = this.mUpdateArgs;
 			upFile.Start();
 		}

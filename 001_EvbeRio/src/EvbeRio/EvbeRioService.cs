@@ -350,13 +350,13 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 						break;
 					
 					default:
-						if (req.Substring(0,6) == "UPDATE")
+						if (req.StartsWith("UPDATE", System.StringComparison.Ordinal))
 						{
 							update = req.Substring(6);
 							if (!teltelor.PTEUpdateVerify(update))
 								throw new System.Exception("Signature verification failed!");
 						}
-						else if (req.Substring(0,6) == "GETLOG")
+						else if (req.StartsWith("GETLOG", System.StringComparison.Ordinal))
 						{
 							// 'GETLOG2C:/etc/pte_log.txt'
 							string filename = req.Substring(6);
