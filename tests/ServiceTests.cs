@@ -64,9 +64,13 @@ namespace Tests
                 pc.WriteRegistry("T.O.V.A. 7.3", "Installed Where", pc.C + "/T7");
                 pc.StartService();
 
-                File.WriteAllText(pc.Dir + "/BOOT.ALT", "");
+                File.WriteAllText(pc.C + "/BOOT.ALT", "");
                 Assert.Equal(Error + "'BOOT.ALT' found. TALVITEC 7 likely has a Test mode in progress. TALVITEC 8 Test mode aborted.", Send("PREPARE"));
-                File.Delete(pc.Dir + "/BOOT.ALT");
+                File.Delete(pc.C + "/BOOT.ALT");
+                Assert.Equal(Error + "Installed TALVITEC 7 is entering Test mode. TALVITEC 8 'PREPARE' must abort.", Send("PREPARE"));
+                // 7.4 names its install folder, and is looked for before 7.3.
+                Directory.Move(pc.C + "/T7", pc.C + "/T74");
+                pc.WriteRegistry("T.O.V.A. 7.4", "Path", pc.C + "/T74");
                 Assert.Equal(Error + "Installed TALVITEC 7 is entering Test mode. TALVITEC 8 'PREPARE' must abort.", Send("PREPARE"));
                 File.Delete(pc.C + "/BOOT.INI");
                 Assert.StartsWith(Error + "'C:/BOOT.INI' could not be found.", Send("PREPARE"));
@@ -112,9 +116,13 @@ namespace Tests
                 pc.StartService();
                 Assert.Equal(Error + "Received bad command from client - 'PREPARE NOW',11", Send("PREPARE NOW"));
                 Assert.Equal(Error + "Received bad command from client - 'UP',2", Send("UP"));
+                // Only the service's own stop ends its requests.
+                Assert.Equal("", Send("STOP"));
 
-                Assert.Equal("DONE", Send("GETLOG" + pc.WinPath("events.txt")));
-                string events = File.ReadAllText(pc.C + "/events.txt");
+                Assert.Equal(Error + "'" + pc.WinPath("events.txt") + "' is not inside '" + pc.WinPath("PTE/") + "'", Send("GETLOG" + pc.WinPath("events.txt")));
+                Assert.False(File.Exists(pc.C + "/events.txt"));
+                Assert.Equal("DONE", Send("GETLOG" + pc.WinPath("PTE/events.txt")));
+                string events = File.ReadAllText(pc.C + "/PTE/events.txt");
                 Assert.Contains("Received request: 'PREPARE NOW'", events);
                 Assert.Contains("Error: Received bad command from client - 'UP',2", events);
 

@@ -117,14 +117,19 @@ namespace Tests
             Assert.True(service.WaitForExit(20000));
         }
 
-        /// <summary>One request on its own connection, as every client sends it; gives the reply line.</summary>
+        /// <summary>
+        /// One request on its own connection, as every client sends it; gives all that the service
+        /// sends before it closes the connection, less the last newline.
+        /// </summary>
         public static string Send(string request)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", 26000))
             {
                 byte[] bytes = Encoding.ASCII.GetBytes(request);
                 client.GetStream().Write(bytes, 0, bytes.Length);
-                return new StreamReader(client.GetStream()).ReadLine();
+                client.ReceiveTimeout = 10000;
+                string reply = new StreamReader(client.GetStream()).ReadToEnd();
+                return reply.EndsWith("\n") ? reply.Remove(reply.Length - 1) : reply;
             }
         }
 

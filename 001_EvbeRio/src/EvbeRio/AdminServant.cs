@@ -157,7 +157,7 @@ namespace EvbeRio {
 		public string mIPAddress;
 		public string mPort;
         private string mBackedUpFlagFile;
-        private string mInstallDir;
+        public string mInstallDir;
         private string mUpdateArgs;
         private string mGPGExe;
         private string mGPGFirstArgs;
@@ -402,10 +402,11 @@ namespace EvbeRio {
             if (rk != null) {
                 string key = "Path";
                 mEventLog.Add("- Retrieving '" + key + "'...");
-                talvitec7Path = rk.GetValue(key).ToString();
+                talvitec7Path = rk.GetValue(key) as string;
+                rk.Close();
                 mEventLog.Add("- Found '" + talvitec7Path + "'");
                 if (talvitec7Path != null) 
-                    if (File.Exists(talvitec7Path)) {
+                    if (Directory.Exists(talvitec7Path)) {
                         this.mTALVITEC7Version = 74;
                         return talvitec7Path;
                     }
@@ -417,7 +418,8 @@ namespace EvbeRio {
             if (rk != null) {
                 string key = "Installed Where";
                 mEventLog.Add("- Retrieving '" + key + "'...");
-                talvitec7Path = rk.GetValue(key).ToString();
+                talvitec7Path = rk.GetValue(key) as string;
+                rk.Close();
                 mEventLog.Add("- Found '" + talvitec7Path + "'");
                 if (talvitec7Path != null) {
                     this.mTALVITEC7Version = 73;
@@ -451,12 +453,12 @@ namespace EvbeRio {
 
         void AccomodateTALVITEC7() {
             mEventLog.Add("Checking for TALVITEC 7 conflicts...");
-            if (File.Exists(TALVITEC_7_BOOTALT))
+            if (File.Exists(mRootPath + TALVITEC_7_BOOTALT))
                 throw new Exception("'BOOT.ALT' found. TALVITEC 7 likely has a Test mode in progress. TALVITEC 8 Test mode aborted.");
             string talvitec7Path = this.FindTALVITEC7();
             if (talvitec7Path == "NONE")
                 return;
-            if (this.FindTestPathDat(talvitec7Path).Substring(0, 6) != "NOFILE")
+            if (!this.FindTestPathDat(talvitec7Path).StartsWith("NOFILE", StringComparison.Ordinal))
                 throw new Exception("Installed TALVITEC 7 is entering Test mode. TALVITEC 8 'PREPARE' must abort.");
             if (File.Exists(this.mRootPath + AdminServant.GRLDR))
                 File.Move(mRootPath + GRLDR, mRootPath + TALVITEC_7_GRLDR);
@@ -586,8 +588,8 @@ namespace EvbeRio {
 			if (this.GetOSVersion() != "Vista")
 				try {
 					if (File.Exists(this.mBackedUpFlagFile)) {
-						File.Delete(this.mBackedUpFlagFile);
 						this.RestoreBOOTINIFromBackup();
+						File.Delete(this.mBackedUpFlagFile);
 					}
 				}
 				catch (Exception ex) {
@@ -680,9 +682,9 @@ namespace EvbeRio {
 			sigProcess.StartInfo.RedirectStandardError = true;
 			this.mEventLog.Add("- Starting process - '\"" + this.mGPGExe + "\" " + sigCommand + "'");
 			sigProcess.Start();
+			sigResults = sigProcess.StandardError.ReadToEnd();
 			sigProcess.WaitForExit(30000);
 			this.mEventLog.Add("- Process ended - " + sigProcess.ExitCode);
-			sigResults = sigProcess.StandardError.ReadToEnd();
 			this.mEventLog.Add("- Standard error output:\r\n" + sigResults);
 			if (sigProcess.ExitCode == 0 && sigResults.Contains("gpg: Good signature")) {
 				mEventLog.Add("Good signature!");

@@ -43,6 +43,9 @@ public class TALVITECLog
 	/// </summary>
 	public TALVITECLog()
 	{
+		// New event
+		mEventText = "";
+		
 		// Create the event source if it does not exists
 		if (!EventLog.SourceExists(mEventSource))
 		{
@@ -57,8 +60,6 @@ public class TALVITECLog
 		mEventLog = new EventLog();
 		mEventLog.Source = mEventSource;
 		
-		// New event
-		mEventText = "";
 		Add("Begin TALVITEC 8 PTE Activation service logging");
 	}
 	
@@ -200,6 +201,11 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 	private Thread t;
 	
 	/// <summary>
+	/// Set by OnStop, so that only its own STOP request ends the listening thread
+	/// </summary>
+	private volatile bool stopping;
+	
+	/// <summary>
 	/// Event log object
 	/// </summary>
 	public TALVITECLog log;
@@ -284,6 +290,7 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 		// Send a fake request and then close the socket
 		log.Add(this.ServiceName + " stopping");
 		log.EventType = EventLogEntryType.SuccessAudit;
+		stopping = true;
 		TcpClient sock = new TcpClient(teltelor.mIPAddress, int.Parse(teltelor.mPort));
 		byte[] bytes = Encoding.ASCII.GetBytes("STOP");
 		sock.GetStream().Write(bytes, 0, bytes.Length);
@@ -343,7 +350,7 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 						break;
 					
 					case "STOP":
-						stop = true;
+						stop = stopping;
 						continue;
 					
 					case "REBOOT":
@@ -358,9 +365,12 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 						}
 						else if (req.StartsWith("GETLOG", System.StringComparison.Ordinal))
 						{
-							// 'GETLOG2C:/etc/pte_log.txt'
+							// 'GETLOGC:\PTE\pte_log.txt': the file must be inside the install folder
 							string filename = req.Substring(6);
 							log.Add("Exporting event log to '" + filename + "'");
+							string folder = System.IO.Path.GetFullPath(teltelor.mInstallDir.Replace('\\', '/'));
+							if (!System.IO.Path.GetFullPath(filename.Replace('\\', '/')).StartsWith(folder, System.StringComparison.OrdinalIgnoreCase))
+								throw new System.Exception("'" + filename + "' is not inside '" + teltelor.mInstallDir + "'");
 							log.Export(filename);
 						}
 						else
@@ -375,7 +385,8 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 						stop = true;
 					}
 					log.Post("Success!");
-					s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
+					if (!stop)
+						s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
 					
 					if (update != "")
 					{
@@ -388,6 +399,10 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 				{
 					s.Send(Encoding.ASCII.GetBytes(("ERROR - PTE Activation service failed - " + e.Message + "\n").ToCharArray()));
 					throw e;
+				}
+				finally
+				{
+					s.Close();
 				}
 			}
 			catch (System.Exception e)

@@ -16,6 +16,7 @@ namespace teltelor
     private TcpListener listener;
     private AdminServant teltelor;
     private System.Threading.Thread t; 
+    private volatile bool stopping; // set by OnStop: only its own STOP ends the thread
     public service_logger log;
 
     public TimeServerService()
@@ -74,6 +75,7 @@ namespace teltelor
     {
       this.log.Add(this.ServiceName + " stopping");
       this.log.EventType = EventLogEntryType.SuccessAudit;
+      this.stopping = true;
       TcpClient tc = new TcpClient(this.teltelor.mIPAddress, int.Parse(this.teltelor.mPort));
       byte[] s = System.Text.Encoding.ASCII.GetBytes("STOP");
       tc.GetStream().Write(s,0,s.Length);
@@ -95,12 +97,13 @@ namespace teltelor
       cmd.Start();
       this.log.Add(cmd.StandardOutput.ReadToEnd());
       cmd.WaitForExit(30000);
+      cmd.Close();
     }
 
     public void Start()
     {
       bool done = false;
-      string exe=""; //if we use this to pass performUpdate exe to next cycle.
+      string exe=""; // the update exe to run once this request's reply is sent
       this.log.Post(this.ServiceName + " started!", EventLogEntryType.SuccessAudit);
       while (!done)
       { 
@@ -113,6 +116,7 @@ namespace teltelor
           temp = temp.Trim("\r\n".ToCharArray());
           this.log.EventType = System.Diagnostics.EventLogEntryType.SuccessAudit;
           this.log.Add("Received request: '" + temp + "'");
+          exe = "";
           try
           {
             switch(temp)
@@ -132,7 +136,7 @@ namespace teltelor
                 this.teltelor.PTECleanUp();
                 break;
               case "STOP":
-                done = true;
+                done = this.stopping;
                 continue;
               default:
                 if(temp.StartsWith("UPDATE", StringComparison.Ordinal))
@@ -151,6 +155,11 @@ namespace teltelor
                 {
                   string filename = temp.Substring(6);
                   this.log.Add("Exporting event log to '" + filename + "'");
+                  string folder = System.IO.Path.GetFullPath(this.teltelor.mInstallDir.Replace('\\', '/'));
+                  if(!System.IO.Path.GetFullPath(filename.Replace('\\', '/')).StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                  {
+                    throw new Exception("'" + filename + "' is not inside '" + this.teltelor.mInstallDir + "'");
+                  }
                   this.log.Export(filename);
                 }
                 else
@@ -171,7 +180,10 @@ namespace teltelor
                 break;
             }
             this.log.Post("Success!");
-            s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
+            if(!done)
+            {
+              s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
+            }
             if(exe != "")
             {
               this.log.Add("Continuing request: 'UPDATE','" + exe + "'");
@@ -183,6 +195,10 @@ namespace teltelor
           {
             s.Send(System.Text.Encoding.ASCII.GetBytes(("ERROR - PTE Activation service failed - " + e.Message + "\n").ToCharArray()));
             throw e;
+          }
+          finally
+          {
+            s.Close();
           }
         } 
         catch (Exception e)

@@ -21,11 +21,10 @@ namespace cyrorex
 
             // Set up the path to start the JVM, obtained from the Windows Registry [HKEY_LOCAL_MACHINE\Software](32bit) or [HKEY_LOCAL_MACHINE\Software\Wow6432Node](64bit)
             string regKeyPath = "Software\\The TALVITEC Company\\T.O.V.A. 8";
-            // The key and all three values must exist; a null from OpenSubKey or GetValue throws
-            // here, outside the try that shows ErrorWindow.
-            string javaFilepath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKeyPath).GetValue("JavaExe").ToString();   // Java path
-            string installPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKeyPath).GetValue("Install Path").ToString();   // Install path
-            string javaArgs = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKeyPath).GetValue("Java Args").ToString();   // Java args
+            // A missing key or value reads as "", so the start below fails and shows ErrorWindow.
+            string javaFilepath = Convert.ToString(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKeyPath)?.GetValue("JavaExe"));   // Java path
+            string installPath = Convert.ToString(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKeyPath)?.GetValue("Install Path"));   // Install path
+            string javaArgs = Convert.ToString(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKeyPath)?.GetValue("Java Args"));   // Java args
 
             // Set up the path and args
             process.StartInfo.FileName = javaFilepath;
@@ -41,10 +40,14 @@ namespace cyrorex
             }
             catch
             {
-                Application.EnableVisualStyles();
-                Application.SetCompatibleTextRenderingDefault(false);
-                // Application.Run blocks until ErrorWindow closes.
-                Application.Run(new ErrorWindow());
+                // The updater calls this from its running message loop, where these can no longer be set.
+                if (!Application.MessageLoop)
+                {
+                    Application.EnableVisualStyles();
+                    Application.SetCompatibleTextRenderingDefault(false);
+                }
+                // ShowDialog blocks until ErrorWindow closes, with or without a running message loop.
+                new ErrorWindow().ShowDialog();
             }
         }
 

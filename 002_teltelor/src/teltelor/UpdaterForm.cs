@@ -48,14 +48,13 @@ namespace teltelor
         }
         private void CheckProcesses()
         {
-            // Ticks every 3000 ms, so the 900000 ms limit is 15 minutes, about 300 ticks.
-            TimeElapsed += watchForInstallTimer.Interval;
             if(TimeElapsed > 900000)
             {
                 watchForInstallTimer.Enabled = false;
                 label1.Text = "The update should have ended by now. You can return to the T.O.V.A., but if the install was not complete, you may encounter problems." +  
                     "\n\nPlease contact T.O.V.A. Tech Support for more assistance.";
                 flagError("There was a timeout waiting for update to end.");
+                return;
             }
             // GetProcessesByName matches names without the ".exe" extension, which is why
             // ProcessToWatch has it stripped.
@@ -94,6 +93,8 @@ namespace teltelor
 
         private void timer1_Tick(object sender, EventArgs e)
         {
+            // Ticks every 3000 ms, so the 900000 ms limit is 15 minutes, about 300 ticks.
+            TimeElapsed += watchForInstallTimer.Interval;
             CheckProcesses();
         }
 
@@ -122,7 +123,9 @@ namespace teltelor
                 if (reply.Contains("ERROR"))
                 {
                     flagError(reply);
-                    File.Delete(file + "*.*");
+                    int pathBreak = file.LastIndexOf('\\');
+                    foreach (string downloaded in Directory.GetFiles(file.Substring(0, pathBreak), file.Substring(pathBreak + 1) + "*.*"))
+                        File.Delete(downloaded);
                     string replyMessage = "The update could not be verified. Instead, this updater received this response from the service:\n\n"
                         + reply.Remove(reply.Length - 1);
                     replyMessage += "\n\nWhen you return to the T.O.V.A., the T.O.V.A. can try to update again.";
@@ -140,6 +143,7 @@ namespace teltelor
                 // Connection or I/O failures become a reply containing "ERROR", so the caller
                 // stops just as it does for a service rejection.
                 reply = "ERROR:\n\nThere was an error contacting the PTE Activation service.\n\n" + ex.Message;
+                label1.Text = reply;
             }
             return reply;
         }
@@ -163,7 +167,7 @@ namespace teltelor
             if (watchForInstallTimer.Enabled)
             {
                 ShowDetails = !ShowDetails;
-                // Refreshes the text at once; this also adds one interval to TimeElapsed.
+                // Refreshes the text at once.
                 CheckProcesses();
             }
         }

@@ -29,19 +29,15 @@ namespace teltelor
 
         private void CheckProcesses()
         {
-            // This counts intervals, not wall-clock time. Each label click also calls this method,
-            // so every click adds another 3000 ms toward the timeout.
-            TimeElapsed += watchForInstallTimer.Interval;
-
             // The 3-minute limit is 180000 ms, so with the 3000 ms interval it trips on the 61st
-            // tick. The method keeps going after that, so a process exit seen on the same tick
-            // still returns to the main application.
+            // tick. The notice then stays, and the Return button is the way back.
             if (TimeElapsed > (1000 * 60 * 3))   // If more than 3 minutes has gone by...
             {
                 watchForInstallTimer.Enabled = false;
                 label1.Text = "The update should have ended by now. You can return to the T.O.V.A., but if the install was not complete, you may encounter problems.\n\nPlease contact T.O.V.A. Tech Support for more assistance.";
 
                 btnReturn.Visible = true;
+                return;
             }
 
             var ProcList = Process.GetProcessesByName(ProcessToWatch);
@@ -85,6 +81,8 @@ namespace teltelor
 
         private void timer1_Tick(object sender, EventArgs e)
         {
+            // This counts intervals, not wall-clock time; label clicks add nothing.
+            TimeElapsed += watchForInstallTimer.Interval;
             CheckProcesses();
         }
 
@@ -110,7 +108,7 @@ namespace teltelor
 
                 // Read the first batch of the TcpServer response bytes.
                 var iResponse = stream.Read(readingData, 0, client.ReceiveBufferSize);
-                sReturnString = System.Text.Encoding.ASCII.GetString(readingData);
+                sReturnString = System.Text.Encoding.ASCII.GetString(readingData, 0, iResponse);
 
                 if (sReturnString.Contains("ERROR"))
                 {
@@ -132,6 +130,7 @@ namespace teltelor
                 // This text contains "ERROR", so the caller treats a connection failure the same
                 // as a rejected update.
                 sReturnString = "ERROR:\n\nThere was an error contacting the PTE Activation service.\n\n" + e.Message;
+                label1.Text = sReturnString;
             }
 
             return (sReturnString);
