@@ -22,7 +22,7 @@ chmod 700 "$MACHINE/gnupg"
 for f in GRLDR TALVITEC8KRN.IMG TALVITEC8RT.IMG menu.lst; do
 	[ -e "$C/PTE/boot/$f" ] || : > "$C/PTE/boot/$f"
 done
-exe="$root/001_EvbeRio/src/EvbeRio/bin/Debug/net48/EvbeRio.exe"
+exe="$root/EvbeRio/src/EvbeRio/bin/Debug/net48/EvbeRio.exe"
 cmp -s "$exe" "$C/PTE/bin/EvbeRio.exe" || cp "$exe" "$C/PTE/bin/EvbeRio.exe"
 cmp -s "$here/gpg.sh" "$C/PTE/gpg/gpg.exe" || cp "$here/gpg.sh" "$C/PTE/gpg/gpg.exe"
 [ -e "$reg/values.xml" ] || cat > "$reg/values.xml" <<XML
@@ -44,9 +44,9 @@ service)
 install)
 	exec mono /usr/lib/mono/4.5/installutil.exe "$@" C:/PTE/bin/EvbeRio.exe ;;
 launcher)
-	exec mono "$root/002_teltelor/src/cyrorex/bin/Debug/net48/cyrorex.exe" "$@" ;;
+	exec mono "$root/teltelor/src/cyrorex/bin/Debug/net48/cyrorex.exe" "$@" ;;
 updater)
-	exec mono "$root/002_teltelor/src/teltelor/bin/Debug/net48/teltelor.exe" "$@" ;;
+	exec mono "$root/teltelor/src/teltelor/bin/Debug/net48/teltelor.exe" "$@" ;;
 *)
 	echo "usage: $0 service | install [/u] | launcher ARGS... | updater INSTALLER-PATH" >&2
 	exit 2 ;;
