@@ -178,7 +178,7 @@ public class TALVITECLog
 /// Activation service that accepts requests over TCP
 /// and dispatches them to the admin servant.
 /// </summary>
-public class TimeServerService: System.ServiceProcess.ServiceBase
+public class EvbeRioService: System.ServiceProcess.ServiceBase
 {
 	/// <summary>
 	/// Required designer variable.
@@ -193,7 +193,7 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 	/// <summary>
 	/// The object for processing the requests
 	/// </summary>
-	private AdminServant teltelor;
+	private AdminServant servant;
 	
 	/// <summary>
 	/// Thread that runs the service
@@ -213,7 +213,7 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 	/// <summary>
 	/// Service constructor
 	/// </summary>
-	public TimeServerService()
+	public EvbeRioService()
 	{
 		// Required method for designer support
 		InitializeComponent();
@@ -226,7 +226,7 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 	{
 		System.ServiceProcess.ServiceBase[] ServicesToRun;
 
-		ServicesToRun = new System.ServiceProcess.ServiceBase[] { new TimeServerService() };
+		ServicesToRun = new System.ServiceProcess.ServiceBase[] { new EvbeRioService() };
 
 		System.ServiceProcess.ServiceBase.Run(ServicesToRun);
 	}
@@ -266,8 +266,8 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 		
 		try
 		{
-			teltelor = new AdminServant(log);
-			listener = new TcpListener(IPAddress.Parse(teltelor.mIPAddress), int.Parse(teltelor.mPort));
+			servant = new AdminServant(log);
+			listener = new TcpListener(IPAddress.Parse(servant.mIPAddress), int.Parse(servant.mPort));
 			listener.Start();
 		}
 		catch (System.Exception e)
@@ -291,7 +291,7 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 		log.Add(this.ServiceName + " stopping");
 		log.EventType = EventLogEntryType.SuccessAudit;
 		stopping = true;
-		TcpClient sock = new TcpClient(teltelor.mIPAddress, int.Parse(teltelor.mPort));
+		TcpClient sock = new TcpClient(servant.mIPAddress, int.Parse(servant.mPort));
 		byte[] bytes = Encoding.ASCII.GetBytes("STOP");
 		sock.GetStream().Write(bytes, 0, bytes.Length);
 		sock.Close();
@@ -317,10 +317,10 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 				// Read the request
 				Socket s = this.listener.AcceptSocket();
 				byte[] request = new byte[100];
-				int sent = s.Receive(request);
+				int received = s.Receive(request);
 				
 				// Trim of any control chars
-				string req = Encoding.ASCII.GetString(request, 0, sent);
+				string req = Encoding.ASCII.GetString(request, 0, received);
 				req = req.Trim("\r\n".ToCharArray());
 				
 				// Post the event
@@ -336,17 +336,17 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 					switch (req)
 					{
 					case "PREPARED":
-						s.Send(Encoding.ASCII.GetBytes((teltelor.IsPrepared().ToUpper() + "\n").ToCharArray()));
+						s.Send(Encoding.ASCII.GetBytes((servant.IsPrepared().ToUpper() + "\n").ToCharArray()));
 						log.Post("Success!");
 						continue;
 					
 					case "PREBOOT":
 					case "PREPARE":
-						teltelor.PTEPrepare();
+						servant.PTEPrepare();
 						break;
 					
 					case "CLEANUP":
-						teltelor.PTECleanUp();
+						servant.PTECleanUp();
 						break;
 					
 					case "STOP":
@@ -360,7 +360,7 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 						if (req.StartsWith("UPDATE", System.StringComparison.Ordinal))
 						{
 							update = req.Substring(6);
-							if (!teltelor.PTEUpdateVerify(update))
+							if (!servant.PTEUpdateVerify(update))
 								throw new System.Exception("Signature verification failed!");
 						}
 						else if (req.StartsWith("GETLOG", System.StringComparison.Ordinal))
@@ -368,9 +368,9 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 							// 'GETLOGC:\PTE\pte_log.txt': the file must be inside the install folder
 							string filename = req.Substring(6);
 							log.Add("Exporting event log to '" + filename + "'");
-							string folder = System.IO.Path.GetFullPath(teltelor.mInstallDir.Replace('\\', '/'));
+							string folder = System.IO.Path.GetFullPath(servant.mInstallDir.Replace('\\', '/'));
 							if (!System.IO.Path.GetFullPath(filename.Replace('\\', '/')).StartsWith(folder, System.StringComparison.OrdinalIgnoreCase))
-								throw new System.Exception("'" + filename + "' is not inside '" + teltelor.mInstallDir + "'");
+								throw new System.Exception("'" + filename + "' is not inside '" + servant.mInstallDir + "'");
 							log.Export(filename);
 						}
 						else
@@ -381,7 +381,7 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 					if (req == "REBOOT" || req == "PREBOOT")
 					{
 						s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
-						teltelor.PTEReboot();
+						servant.PTEReboot();
 						stop = true;
 					}
 					log.Post("Success!");
@@ -391,7 +391,7 @@ public class TimeServerService: System.ServiceProcess.ServiceBase
 					if (update != "")
 					{
 						log.Add("Continuing request: 'UPDATE','" + update + "'");
-						teltelor.PTEUpdateRun(update);
+						servant.PTEUpdateRun(update);
 						log.Post("Success!", EventLogEntryType.SuccessAudit);
 					}
 				}

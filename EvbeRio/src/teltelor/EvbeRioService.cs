@@ -8,18 +8,18 @@ using System.Diagnostics;
 namespace teltelor
 {
   /// <summary>
-  /// Summary description for TimeServerService.
+  /// Summary description for EvbeRioService.
   /// </summary>
-  public class TimeServerService : ServiceBase
+  public class EvbeRioService : ServiceBase
   {
     private System.ComponentModel.Container components;
     private TcpListener listener;
-    private AdminServant teltelor;
+    private AdminServant servant;
     private System.Threading.Thread t; 
     private volatile bool stopping; // set by OnStop: only its own STOP ends the thread
     public service_logger log;
 
-    public TimeServerService()
+    public EvbeRioService()
     {
       InitializeComponent();
     }
@@ -27,7 +27,7 @@ namespace teltelor
     // The main entry point for the process
     static void Main()
     {
-      System.ServiceProcess.ServiceBase.Run(new TimeServerService());
+      System.ServiceProcess.ServiceBase.Run(new EvbeRioService());
     }
 
     private void InitializeComponent()
@@ -56,8 +56,8 @@ namespace teltelor
       this.log = new service_logger();
       try
       {
-        this.teltelor = new AdminServant(this.log);
-        this.listener = new TcpListener(IPAddress.Parse(this.teltelor.mIPAddress), int.Parse(this.teltelor.mPort));
+        this.servant = new AdminServant(this.log);
+        this.listener = new TcpListener(IPAddress.Parse(this.servant.mIPAddress), int.Parse(this.servant.mPort));
         this.listener.Start();
       }
       catch (Exception e)
@@ -76,9 +76,9 @@ namespace teltelor
       this.log.Add(this.ServiceName + " stopping");
       this.log.EventType = EventLogEntryType.SuccessAudit;
       this.stopping = true;
-      TcpClient tc = new TcpClient(this.teltelor.mIPAddress, int.Parse(this.teltelor.mPort));
-      byte[] s = System.Text.Encoding.ASCII.GetBytes("STOP");
-      tc.GetStream().Write(s,0,s.Length);
+      TcpClient tc = new TcpClient(this.servant.mIPAddress, int.Parse(this.servant.mPort));
+      byte[] bytes = System.Text.Encoding.ASCII.GetBytes("STOP");
+      tc.GetStream().Write(bytes,0,bytes.Length);
       tc.Close();
       this.t.Join();
       this.listener.Stop();
@@ -110,72 +110,72 @@ namespace teltelor
         try
         {
           Socket s = listener.AcceptSocket();
-          byte[] b = new byte[100];
-          int k = s.Receive(b);
-          string temp = System.Text.Encoding.ASCII.GetString(b, 0, k);
-          temp = temp.Trim("\r\n".ToCharArray());
+          byte[] request = new byte[100];
+          int received = s.Receive(request);
+          string req = System.Text.Encoding.ASCII.GetString(request, 0, received);
+          req = req.Trim("\r\n".ToCharArray());
           this.log.EventType = System.Diagnostics.EventLogEntryType.SuccessAudit;
-          this.log.Add("Received request: '" + temp + "'");
+          this.log.Add("Received request: '" + req + "'");
           exe = "";
           try
           {
-            switch(temp)
+            switch(req)
             {
               case "EDID":
                 this.dumpEDID();
                 break;
               case "PREPARED":
-                s.Send(Encoding.ASCII.GetBytes((this.teltelor.IsPrepared().ToUpper() + "\n").ToCharArray()));
+                s.Send(Encoding.ASCII.GetBytes((this.servant.IsPrepared().ToUpper() + "\n").ToCharArray()));
                 this.log.Post("Success!");
                 continue;
               case "PREBOOT":
               case "PREPARE":
-                this.teltelor.PTEPrepare();
+                this.servant.PTEPrepare();
                 break;
               case "CLEANUP":
-                this.teltelor.PTECleanUp();
+                this.servant.PTECleanUp();
                 break;
               case "STOP":
                 done = this.stopping;
                 continue;
               default:
-                if(temp.StartsWith("UPDATE", StringComparison.Ordinal))
+                if(req.StartsWith("UPDATE", StringComparison.Ordinal))
                 {
-                  exe = temp.Substring(6);
-                  if(!this.teltelor.UpdateLock(exe))
+                  exe = req.Substring(6);
+                  if(!this.servant.UpdateLock(exe))
                   {
                     throw new Exception("Update exe would not unlock!");
                   }
-                  if(!this.teltelor.UpdateVerify(exe))
+                  if(!this.servant.UpdateVerify(exe))
                   {
                     throw new Exception("Signature verification failed!");
                   }
                 }
-                else if(temp.StartsWith("GETLOG", StringComparison.Ordinal))
+                else if(req.StartsWith("GETLOG", StringComparison.Ordinal))
                 {
-                  string filename = temp.Substring(6);
+                  string filename = req.Substring(6);
                   this.log.Add("Exporting event log to '" + filename + "'");
-                  string folder = System.IO.Path.GetFullPath(this.teltelor.mInstallDir.Replace('\\', '/'));
+                  string folder = System.IO.Path.GetFullPath(this.servant.mInstallDir.Replace('\\', '/'));
                   if(!System.IO.Path.GetFullPath(filename.Replace('\\', '/')).StartsWith(folder, StringComparison.OrdinalIgnoreCase))
                   {
-                    throw new Exception("'" + filename + "' is not inside '" + this.teltelor.mInstallDir + "'");
+                    throw new Exception("'" + filename + "' is not inside '" + this.servant.mInstallDir + "'");
                   }
                   this.log.Export(filename);
                 }
                 else
                 {
-                  throw new Exception("Received bad command from client - '" + temp + "'," + temp.Length);
+                  throw new Exception("Received bad command from client - '" + req + "'," + req.Length);
                 }
                 break;
               case "REBOOT":
                 break;
             }
-            switch(temp)
+            switch(req)
             {
               case "REBOOT":
               case "PREBOOT":
                 s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
-                this.teltelor.PTEReboot();
+                this.servant.PTEReboot();
                 done = true;
                 break;
             }
@@ -187,7 +187,7 @@ namespace teltelor
             if(exe != "")
             {
               this.log.Add("Continuing request: 'UPDATE','" + exe + "'");
-              this.teltelor.UpdateRun(exe);
+              this.servant.UpdateRun(exe);
               this.log.Post("Success!", EventLogEntryType.SuccessAudit);
             }
           }
