@@ -170,7 +170,7 @@ namespace EvbeRio {
 
 		public AdminServant(TALVITECLog aEventLog) {
 			mEventLog = aEventLog;
-			string appPath = System.Reflection.Assembly.GetEntryAssembly().Location.ToString();
+			string appPath = System.Reflection.Assembly.GetEntryAssembly().Location;
 			mAppPath = appPath.Substring(0, appPath.LastIndexOf("\\") + 1);
 			mINIFile = new INIFile(appPath.Replace(".exe", ".ini"));
 			mEventLog.Add("Loading INI File at '" + mINIFile.Filename + "'");
@@ -482,7 +482,7 @@ namespace EvbeRio {
 
 		public string IsPrepared() {
 			string result = File.Exists(mBOOTALT).ToString();
-			mEventLog.Add("Does '" + mBOOTALT + "' exist? - " + result.ToString());
+			mEventLog.Add("Does '" + mBOOTALT + "' exist? - " + result);
 			return result;
 		}
 
@@ -657,8 +657,7 @@ namespace EvbeRio {
 	    public void StartDefrag(string aFileToDefrag) {
 			this.mEventLog.Add("- Started defragging '" + aFileToDefrag + "'.");
 
-            CSToCPPBridge.DefragOperation defragOperation = 
-                new CSToCPPBridge.DefragOperation(mDefragMode, aFileToDefrag, mLogFile);
+            new CSToCPPBridge.DefragOperation(mDefragMode, aFileToDefrag, mLogFile);
 			
 			this.mEventLog.Add("- Finished defragging '" + aFileToDefrag + "'.");
 		}
@@ -666,18 +665,18 @@ namespace EvbeRio {
 		void RunApp(string aFile, string aArgs) {
 		}
 
-		public bool PTEUpdateVerify(string mFile) {
+		public bool PTEUpdateVerify(string aFile) {
 			string sigCommand;
 			System.Diagnostics.Process sigProcess;
 			string sigResults;
 
 			mEventLog.Add("Verifying signature...");
-			if (mFile == null || mFile.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
-				throw new ArgumentException("'" + mFile + "' is not a valid file path.", "mFile");
+			if (aFile == null || aFile.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
+				throw new ArgumentException("'" + aFile + "' is not a valid file path.", "aFile");
 			sigProcess = new System.Diagnostics.Process();
 			sigProcess.StartInfo.UseShellExecute = false;
 			sigProcess.StartInfo.FileName = this.mGPGExe;
-			sigCommand = this.mGPGFirstArgs + " \"" + mFile + this.mSignatureExt + "\" \"" + mFile + "\"";
+			sigCommand = this.mGPGFirstArgs + " \"" + aFile + this.mSignatureExt + "\" \"" + aFile + "\"";
 			sigProcess.StartInfo.Arguments = sigCommand;
 			sigProcess.StartInfo.RedirectStandardError = true;
 			this.mEventLog.Add("- Starting process - '\"" + this.mGPGExe + "\" " + sigCommand + "'");
@@ -693,15 +692,15 @@ namespace EvbeRio {
 			else {
 				int pathBreak;
 				string dir;
-				string globserch;
+				string searchPattern;
 				string[] filesInDir;
 
 				mEventLog.Add("Bad signature!");
-				pathBreak = mFile.LastIndexOf("\\");
-				dir = mFile.Substring(0, pathBreak);
-				globserch = mFile.Substring(pathBreak + 1) + "*.*";
-				mEventLog.Add("Deleting downloaded files, '" + dir + "','" + globserch + "'");
-				filesInDir = Directory.GetFiles(dir, globserch);
+				pathBreak = aFile.LastIndexOf("\\");
+				dir = aFile.Substring(0, pathBreak);
+				searchPattern = aFile.Substring(pathBreak + 1) + "*.*";
+				mEventLog.Add("Deleting downloaded files, '" + dir + "','" + searchPattern + "'");
+				filesInDir = Directory.GetFiles(dir, searchPattern);
 				foreach (string curFile in filesInDir) {
 					mEventLog.Add("- Deleting '" + curFile + "'");
 					File.Delete(curFile);

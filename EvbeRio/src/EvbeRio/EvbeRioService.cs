@@ -65,7 +65,6 @@ public class TALVITECLog
 	
 	~TALVITECLog()
 	{
-		return;
 	}
 	
 	/// <summary>
@@ -336,7 +335,7 @@ public class EvbeRioService: System.ServiceProcess.ServiceBase
 					switch (req)
 					{
 					case "PREPARED":
-						s.Send(Encoding.ASCII.GetBytes((servant.IsPrepared().ToUpper() + "\n").ToCharArray()));
+						s.Send(Encoding.ASCII.GetBytes(servant.IsPrepared().ToUpper() + "\n"));
 						log.Post("Success!");
 						continue;
 					
@@ -380,13 +379,13 @@ public class EvbeRioService: System.ServiceProcess.ServiceBase
 					
 					if (req == "REBOOT" || req == "PREBOOT")
 					{
-						s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
+						s.Send(Encoding.ASCII.GetBytes("DONE\n"));
 						servant.PTEReboot();
 						stop = true;
 					}
 					log.Post("Success!");
 					if (!stop)
-						s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
+						s.Send(Encoding.ASCII.GetBytes("DONE\n"));
 					
 					if (update != "")
 					{
@@ -397,7 +396,7 @@ public class EvbeRioService: System.ServiceProcess.ServiceBase
 				}
 				catch (System.Exception e)
 				{
-					s.Send(Encoding.ASCII.GetBytes(("ERROR - PTE Activation service failed - " + e.Message + "\n").ToCharArray()));
+					s.Send(Encoding.ASCII.GetBytes("ERROR - PTE Activation service failed - " + e.Message + "\n"));
 					throw e;
 				}
 				finally

@@ -125,7 +125,7 @@ namespace teltelor
                 this.dumpEDID();
                 break;
               case "PREPARED":
-                s.Send(Encoding.ASCII.GetBytes((this.servant.IsPrepared().ToUpper() + "\n").ToCharArray()));
+                s.Send(Encoding.ASCII.GetBytes(this.servant.IsPrepared().ToUpper() + "\n"));
                 this.log.Post("Success!");
                 continue;
               case "PREBOOT":
@@ -174,7 +174,7 @@ namespace teltelor
             {
               case "REBOOT":
               case "PREBOOT":
-                s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
+                s.Send(Encoding.ASCII.GetBytes("DONE\n"));
                 this.servant.PTEReboot();
                 done = true;
                 break;
@@ -182,7 +182,7 @@ namespace teltelor
             this.log.Post("Success!");
             if(!done)
             {
-              s.Send(Encoding.ASCII.GetBytes("DONE\n".ToCharArray()));
+              s.Send(Encoding.ASCII.GetBytes("DONE\n"));
             }
             if(exe != "")
             {
@@ -193,7 +193,7 @@ namespace teltelor
           }
           catch (Exception e) 
           {
-            s.Send(System.Text.Encoding.ASCII.GetBytes(("ERROR - PTE Activation service failed - " + e.Message + "\n").ToCharArray()));
+            s.Send(System.Text.Encoding.ASCII.GetBytes("ERROR - PTE Activation service failed - " + e.Message + "\n"));
             throw e;
           }
           finally
