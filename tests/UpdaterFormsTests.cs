@@ -31,7 +31,7 @@ namespace Tests
             {
                 Set(form, "ProcessToWatch", "no-such-installer");
                 Set(form, "TimeElapsed", form is UpdaterForm ? 900000L : 180000L);
-                Call(form, "timer1_Tick", null, EventArgs.Empty);
+                Call(form, "watchForInstallTimer_Tick", null, EventArgs.Empty);
                 Assert.StartsWith("The update should have ended by now.", form.Controls["label1"].Text);
                 form.Dispose();
             }

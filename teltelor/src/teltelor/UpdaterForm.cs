@@ -65,9 +65,9 @@ namespace teltelor
             {
                 if(ShowDetails)
                     label1.Text = "Waiting for install process '" + ProcessToWatch + "' to complete.";
-					else
-					label1.Text = "Waiting for install to complete.";
-					label1.Text += "\n\nThis could take a while if additional components need to be downloaded.";
+                else
+                    label1.Text = "Waiting for install to complete.";
+                label1.Text += "\n\nThis could take a while if additional components need to be downloaded.";
                 // Any process with this name keeps the wait going, including unrelated ones that
                 // share it.
                 if (processes.GetLength(0) == 0)
@@ -81,8 +81,8 @@ namespace teltelor
             {
                 if(ShowDetails)
                     label1.Text = "Waiting for install process '" + ProcessToWatch + "' to start.";
-					else
-					label1.Text = "Waiting for install to start.";
+                else
+                    label1.Text = "Waiting for install to start.";
                     
                 if(processes.GetLength(0) != 0)
                     WatchingProcess = true;
@@ -91,7 +91,7 @@ namespace teltelor
             }
         }
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void watchForInstallTimer_Tick(object sender, EventArgs e)
         {
             // Ticks every 3000 ms, so the 900000 ms limit is 15 minutes, about 300 ticks.
             TimeElapsed += watchForInstallTimer.Interval;
@@ -117,7 +117,7 @@ namespace teltelor
                 // ReceiveBufferSize bytes.
                 client.GetStream().Write(data, 0, data.Length);
                 byte[] bytes = new byte[client.ReceiveBufferSize];
-                int bytesRead = client.GetStream().Read(bytes, 0, (int)client.ReceiveBufferSize);
+                int bytesRead = client.GetStream().Read(bytes, 0, client.ReceiveBufferSize);
                 reply = System.Text.Encoding.ASCII.GetString(bytes, 0, bytesRead);
                 
                 if (reply.Contains("ERROR"))
@@ -147,7 +147,7 @@ namespace teltelor
             }
             return reply;
         }
-        private void Form1_Load(object sender, EventArgs e)
+        private void UpdaterForm_Load(object sender, EventArgs e)
         {
             WatchingProcess = false;
             // Index 0 is the updater's own path, so fewer than two entries means no installer path
@@ -176,7 +176,7 @@ namespace teltelor
         {
             // Disabled first so verification runs only once.
             verifyUpdateTimer.Enabled = false;
-            string path = Environment.GetCommandLineArgs()[1].ToString();
+            string path = Environment.GetCommandLineArgs()[1];
             int slash = path.LastIndexOf('\\') + 1;
             // LastIndexOf gives -1 when there is no backslash, which makes slash 0.
             if (slash <= 0)
@@ -223,8 +223,7 @@ namespace teltelor
 
         private void UpdaterForm_KeyPress(object sender, KeyPressEventArgs e)
         {
-            // Character 27 is Escape.
-            if(e.KeyChar == (char)27)
+            if(e.KeyChar == (char)Keys.Escape)
             {
                 ReturnToJUI();
             }
@@ -263,7 +262,7 @@ namespace teltelor
             // watchForInstallTimer
             // 
             this.watchForInstallTimer.Interval = 3000;
-            this.watchForInstallTimer.Tick += new EventHandler(this.timer1_Tick);
+            this.watchForInstallTimer.Tick += new EventHandler(this.watchForInstallTimer_Tick);
             // 
             // verifyUpdateTimer
             // 
@@ -293,7 +292,7 @@ namespace teltelor
             this.MaximizeBox = false;
             this.Name = "UpdaterForm";
             this.Text = "T.O.V.A. Update Manager";
-            this.Load += new EventHandler(this.Form1_Load);
+            this.Load += new EventHandler(this.UpdaterForm_Load);
             this.KeyPress += new KeyPressEventHandler(this.UpdaterForm_KeyPress);
             this.ResumeLayout(false);
         }

@@ -51,7 +51,7 @@ namespace teltelor
             // watchForInstallTimer
             // 
             this.watchForInstallTimer.Interval = 3000;
-            this.watchForInstallTimer.Tick += new System.EventHandler(this.timer1_Tick);
+            this.watchForInstallTimer.Tick += new System.EventHandler(this.watchForInstallTimer_Tick);
             // 
             // verifyUpdateTimer
             // 
@@ -81,7 +81,7 @@ namespace teltelor
             this.MaximizeBox = false;
             this.Name = "updater_form";
             this.Text = "Update manager";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.updater_form_Load);
             this.ResumeLayout(false);
 
         }

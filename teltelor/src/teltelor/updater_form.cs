@@ -79,7 +79,7 @@ namespace teltelor
             }
         }
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void watchForInstallTimer_Tick(object sender, EventArgs e)
         {
             // This counts intervals, not wall-clock time; label clicks add nothing.
             TimeElapsed += watchForInstallTimer.Interval;
@@ -136,7 +136,7 @@ namespace teltelor
             return (sReturnString);
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void updater_form_Load(object sender, EventArgs e)
         {
             WatchingProcess = false;
             
@@ -169,7 +169,7 @@ namespace teltelor
             verifyUpdateTimer.Enabled = false;
 
             // Parameter is a full file name -- extract the last part, removing .exe
-            var UpdatePath = System.Environment.GetCommandLineArgs()[1].ToString();
+            var UpdatePath = System.Environment.GetCommandLineArgs()[1];
             int offset = UpdatePath.LastIndexOf('\\') + 1;
 
             // LastIndexOf returns -1 when there is no backslash, so offset becomes 0.
